@@ -56,23 +56,23 @@ namespace MicrosystemsCoordinatorClientHost
             {
                 // Because the whole line is split on commas, a message can't contain a comma.
                 // "sm,1,2,a,b" gives five parts and is rejected by the Length != 4 check.
-                string[] args1 = inputString.Split(',');
+                string[] inputParts = inputString.Split(',');
 
-                if (args1 != null && args1.Length > 0)
+                if (inputParts != null && inputParts.Length > 0)
                 {
                     // The command is matched without regard to case. An unknown command falls
                     // through the switch with no output.
-                    switch (args1[0].ToLower())
+                    switch (inputParts[0].ToLower())
                     {
                         case "su":
-                            if (args1.Length < 3)
+                            if (inputParts.Length < 3)
                             {
                                 Console.WriteLine("Subscribe format is: su,<int Application>,<int Operation>");
                                 break;
                             }
                             try
                             {
-                                _client.Subscribe((CoordinatorService.Application)Convert.ToInt32(args1[1]), (CoordinatorService.Operation)Convert.ToInt32(args1[2]));
+                                _client.Subscribe((CoordinatorService.Application)Convert.ToInt32(inputParts[1]), (CoordinatorService.Operation)Convert.ToInt32(inputParts[2]));
                             }
                             catch (Exception ex)
                             {
@@ -81,14 +81,14 @@ namespace MicrosystemsCoordinatorClientHost
                             }
                             break;
                         case "un":
-                            if (args1.Length < 3)
+                            if (inputParts.Length < 3)
                             {
                                 Console.WriteLine("Unsubscribe format is: un,<int Application>,<int Operation>");
                                 break;
                             }
                             try
                             {
-                                _client.Unsubscribe((CoordinatorService.Application)Convert.ToInt32(args1[1]), (CoordinatorService.Operation)Convert.ToInt32(args1[2]));
+                                _client.Unsubscribe((CoordinatorService.Application)Convert.ToInt32(inputParts[1]), (CoordinatorService.Operation)Convert.ToInt32(inputParts[2]));
                             }
                             catch (Exception ex)
                             {
@@ -112,7 +112,7 @@ namespace MicrosystemsCoordinatorClientHost
                         case "sm":
                             // There must be exactly four parts. Leading spaces after the last
                             // comma stay in the message text.
-                            if (args1.Length != 4)
+                            if (inputParts.Length != 4)
                             {
                                 Console.WriteLine("Send Message format is: sm,<int Application>,<int Operation>, <string message>");
                                 break;
@@ -120,15 +120,15 @@ namespace MicrosystemsCoordinatorClientHost
                             try
                             {
                                 CoordinatorService.CoordinatorData coordinatorData = new CoordinatorService.CoordinatorData();
-                                coordinatorData.TargetApplication = (CoordinatorService.Application)Convert.ToInt32(args1[1]);
-                                coordinatorData.TargetOperation = (CoordinatorService.Operation)Convert.ToInt32(args1[2]);
+                                coordinatorData.TargetApplication = (CoordinatorService.Application)Convert.ToInt32(inputParts[1]);
+                                coordinatorData.TargetOperation = (CoordinatorService.Operation)Convert.ToInt32(inputParts[2]);
 
                                 // Data may be created empty by CoordinatorData. The list is made
                                 // only when it is null, so the message always sits at index 0.
                                 if (coordinatorData.Data == null)
                                     coordinatorData.Data = new List<string>();
 
-                                coordinatorData.Data.Add(args1[3]);
+                                coordinatorData.Data.Add(inputParts[3]);
 
                                 // coordinatorData is passed by ref, so the call can replace it.
                                 // Any entries after index 0 are printed below as replies. Index 0
